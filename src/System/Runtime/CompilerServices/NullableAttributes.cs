@@ -12,6 +12,11 @@ namespace System.Runtime.CompilerServices;
 internal sealed partial class NullableAttribute : Attribute
 {
     /// <summary>
+    /// The flags of the type reference: 0 oblivious, 1 not annotated, 2 annotated.
+    /// </summary>
+    public readonly byte[] NullableFlags;
+
+    /// <summary>
     /// A single flag applies to the whole type reference.
     /// </summary>
     public NullableAttribute(byte flag) => this.NullableFlags = [flag];
@@ -31,6 +36,11 @@ internal sealed partial class NullableAttribute : Attribute
 internal sealed partial class NullableContextAttribute : Attribute
 {
     /// <summary>
+    /// The flag that applies to the references in this piece of code.
+    /// </summary>
+    public readonly byte Flag;
+
+    /// <summary>
     /// This is the default flag for references that carry no NullableAttribute of their own.
     /// </summary>
     public NullableContextAttribute(byte flag) => this.Flag = flag;
@@ -42,6 +52,11 @@ internal sealed partial class NullableContextAttribute : Attribute
 [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
 internal sealed partial class RefSafetyRulesAttribute : Attribute
 {
+    /// <summary>
+    /// The version of the ref safety rules that the module was compiled with.
+    /// </summary>
+    public readonly int Version;
+
     /// <summary>
     /// The compiler emits this on the module to record which ref safety rules were applied.
     /// </summary>
