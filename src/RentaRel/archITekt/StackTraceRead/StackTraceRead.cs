@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Text.Json;
 using RentaRel.archITekt.StackTraceRead;
 
@@ -146,7 +145,7 @@ namespace RentaRel.archITekt.StackTraceRead
         public static bool StartFreeze(int pid, string mutextName)
         {
             var process = Process.Start(new ProcessStartInfo(
-                    Assembly.GetExecutingAssembly().Location,
+                    Environment.ProcessPath!,
                     $"freeze {pid} {mutextName}")
                 {
                     CreateNoWindow = true,
