@@ -33,7 +33,14 @@ class Program
                 Console.WriteLine("frozen");
                 // This blocks until the parent releases or abandons the mutex it created owned.
                 // After 5 seconds it gives up, unfreezing the target, and reports FreezeTimeout.
-                return mutex.WaitOne(TimeSpan.FromSeconds(5)) ? ExitCodes.Success : ExitCodes.FreezeTimeout;
+                try
+                {
+                    return mutex.WaitOne(TimeSpan.FromSeconds(5)) ? ExitCodes.Success : ExitCodes.FreezeTimeout;
+                }
+                catch (AbandonedMutexException)
+                {
+                    return ExitCodes.Success;
+                }
             }
 
             case StackTraceCommand s:
