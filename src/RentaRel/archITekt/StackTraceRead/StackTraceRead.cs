@@ -47,12 +47,12 @@ class Program
             {
                 try
                 {
-                    var mutextName = Guid.NewGuid().ToString();
+                    var mutexName = Guid.NewGuid().ToString();
                     // The mutex is created already owned, so the child's WaitOne keeps blocking
                     // until the stacks are read. The random name keeps concurrent runs apart.
-                    var mutex = new Mutex(true, mutextName);
+                    var mutex = new Mutex(true, mutexName);
 
-                    if (!RunSelf.StartFreeze(s.Pid, mutextName))
+                    if (!RunSelf.StartFreeze(s.Pid, mutexName))
                     {
                         return ExitCodes.FreezeFailed;
                     }
@@ -149,11 +149,11 @@ namespace RentaRel.archITekt.StackTraceRead
     {
         public const string FreezeCompleted = "frozen";
 
-        public static bool StartFreeze(int pid, string mutextName)
+        public static bool StartFreeze(int pid, string mutexName)
         {
             var process = Process.Start(new ProcessStartInfo(
                     Environment.ProcessPath!,
-                    $"freeze {pid} {mutextName}")
+                    $"freeze {pid} {mutexName}")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false,
