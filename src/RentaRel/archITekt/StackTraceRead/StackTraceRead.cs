@@ -28,9 +28,9 @@ class Program
                 // the using scope ends.
                 using var target = Microsoft.Diagnostics.Runtime.DataTarget.AttachToProcess(f.Pid, true);
 
-                // This line must match RunSelf.FreezeCompleted exactly. The parent reads only its
-                // first output line and counts anything else as a failed freeze.
-                Console.WriteLine("frozen");
+                // The parent reads only its first output line and counts anything but this as a
+                // failed freeze.
+                Console.WriteLine(RunSelf.FreezeCompleted);
                 // This blocks until the parent releases or abandons the mutex it created owned.
                 // After 5 seconds it gives up, unfreezing the target, and reports FreezeTimeout.
                 try
@@ -159,7 +159,7 @@ namespace RentaRel.archITekt.StackTraceRead
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                 })
-                ?? throw new Exception($"Unable to start copy of self process.");
+                ?? throw new Exception("Unable to start copy of self process.");
 
             return process.StandardOutput.ReadLine() == FreezeCompleted;
         }
