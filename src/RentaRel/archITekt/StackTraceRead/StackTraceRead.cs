@@ -130,9 +130,9 @@ namespace RentaRel.archITekt.StackTraceRead
             IReadOnlyCollection<int>? GetIds(IEnumerable<string> values)
             {
                 var original = values.ToList();
-                var ids = original.Select(i => int.TryParse(i, out var id) ? id : (int?)null)
-                    .Where(i => i != null)
-                    .Select(i => i!.Value)
+                var ids = original.Select(value => int.TryParse(value, out var id) ? id : (int?)null)
+                    .Where(id => id != null)
+                    .Select(id => id!.Value)
                     .ToList();
                 // A single non-numeric value rejects the whole list instead of being silently
                 // dropped.
@@ -197,8 +197,8 @@ namespace RentaRel.archITekt.StackTraceRead
             // entries than requested.
             return runtime
                 .Threads
-                .Where(i => i.IsAlive && managedIds.Contains(i.ManagedThreadId))
-                .Select(i => new ThreadStackTrace(i.ManagedThreadId, string.Join(Environment.NewLine, i.EnumerateStackTrace().Take(500).Select(frame => $"{frame}@{frame.InstructionPointer:x12}"))))
+                .Where(thread => thread.IsAlive && managedIds.Contains(thread.ManagedThreadId))
+                .Select(thread => new ThreadStackTrace(thread.ManagedThreadId, string.Join(Environment.NewLine, thread.EnumerateStackTrace().Take(500).Select(frame => $"{frame}@{frame.InstructionPointer:x12}"))))
                 .ToList();
         }
     }
